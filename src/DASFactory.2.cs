@@ -7,12 +7,8 @@ using RALMEDEX.DASLib.Service;
 using RALMEDEX.DAS.Concepts;
 using RALMEDEX.DASLib.Configuration;
 
-using RALMEDEX.DASLib.Service.Handler;
 using RALMEDEX.Utilities.Logging;
-using RALMEDEX.DAS.Concepts.Attributes;
 using RALMEDEX.DASLib.Communication.ProtocolLimited;
-using RALMEDEX.DAS.Concepts.Constants;
-using RALMEDEX.DAS.Concepts.Enumerations;
 
 namespace RALMEDEX.DASLib.DASFactory
 {

@@ -10,17 +10,13 @@ using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib.Connection.USBFramework;
 using RALMEDEX.DASLib.Connection.USBFramework.FileIODeclarations;
 using RALMEDEX.DASLib.Exceptions;
-using RALMEDEX.DASLib.RateCapabilities;
 using RALMEDEX.DASLib.Service;
-using RALMEDEX.DASLib.Source;
-using RALMEDEX.DASLib.Source.Ribeye;
-using RALMEDEX.DASLib.Source.TDAS;
 using RALMEDEX.Utilities.Logging;
 using RALMEDEX.DASLib.DASResource;
 
 namespace RALMEDEX.DASLib.DASFactory
 {
-    public class DASFactoryEventArgs : EventArgs
+    public partial class DASFactoryEventArgs : EventArgs
     {
         public DASFactoryEventArgs.DASDeviceAdded DevAdded { get; set; }
 

@@ -385,7 +385,7 @@ namespace RALMEDEX.DASLib.DASFactory
         private readonly List<EthernetHandling> _ethernetHandler = new List<EthernetHandling>();
 		private static readonly object SLICEDBHostNameLock = new object();
         private WinUSBHandling WinUSBHandler;               // This is the handler for WinUSB Support classes for CMxx direct devices
-        private WinUSBHandling CDCUSBHandler;               // Support for directly connect SLICE2 devices
+        private CDCUSBHandling CDCUSBHandler;               // Support for directly connect SLICE2 devices
         private WinUSBHandling WinUSB1_5Handler;            // This is the handler for SLICE1.5 directly connected (WU)
         private WinUSBHandling WinTsrAirHandler;            // This is the handler for directly connected TSR AIR devices
         private EthernetTDASHandling EthernetTDASHandler;   // This is the handler for EthernetTDAS Support Classes for directly connected TDAS devices
@@ -463,7 +463,7 @@ namespace RALMEDEX.DASLib.DASFactory
             if (bUseUSB == true)
             {
                 WinUSBHandler = new WinUSBHandling(this, UpdateFinishedCallback, new WinUSBSliceHandling(InUtilityMode));
-                CDCUSBHandler = new WinUSBHandling(this, UpdateFinishedCallback, new WinUSBSlice2Handling(InUtilityMode));
+                CDCUSBHandler = new CDCUSBHandling(this, UpdateFinishedCallback, new WinUSBSlice2Handling(InUtilityMode));
                 WinUSB1_5Handler = new WinUSBHandling(this, UpdateFinishedCallback, new WinUSBSlice1_5Handling(InUtilityMode));
                 WinTsrAirHandler = new WinUSBHandling(this, UpdateFinishedCallback, new WinUSBTsrAirHandling(InUtilityMode));
             }

@@ -675,7 +675,7 @@ namespace RALMEDEX.DASLib.DASFactory
         protected delegate ICommunication ConnectedDevice2Communication(ConnectedDevice dev);
 
     }
-    public class DASFactoryEventArgs : EventArgs
+    public partial class DASFactoryEventArgs : EventArgs
     {
         public CommunicationResult Result { get; set; }
 

@@ -1,4 +1,3 @@
-using RALMEDEX.DASLib.Command.SLICE6;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib.Service;
@@ -582,6 +581,14 @@ namespace RALMEDEX.DASLib.DASFactory
                         {
                             devs.AddRange(listEt.ToArray());
                         }
+                    }
+                    break;
+                case ConnectedDevice.DASType.ETHERNET_RIBEYE:
+                    foreach (var KVP in _connectedDBDevices)
+                    {
+                        devs.AddRange(from msg in KVP.Value
+                                      where msg.IsRibeye
+                                      select msg.ConnectString);
                     }
                     break;
                 case ConnectedDevice.DASType.ETHERNET_SLICE1_5:
@@ -1490,15 +1497,15 @@ namespace RALMEDEX.DASLib.DASFactory
         /// </summary>
         protected override void UpdateDisconnectedDevices()
         {
-            // There is no removal pass for PowerPro or SLICE6 ABR units in this list. Those
-            // devices are only dropped by the other removal paths in this class.
             UpdateDisconnectedEthernetSlices();
             UpdateDisconnectedEthernetRibeyes();
             UpdateDisconnectedEthernetSlice2s();
             UpdateDisconnectedEthernetSlice1_5s();
             UpdateDisconnectedEthernetSlice6s();
             UpdateDisconnectedEthernetSlice6Airs();
+            UpdateDisconnectedEthernetSlice6ABRs();
             UpdateDisconnectedEthernetSlice6DBs();
+            UpdateDisconnectedEthernetPowerPros();
             UpdateDisconnectedEthernetTSRAIRs();
             UpdateDisconnectedEthernetSlice6DB3s();
             UpdateDisconnectedEthernetSliceProDBs();
@@ -1626,7 +1633,7 @@ namespace RALMEDEX.DASLib.DASFactory
 
             #region Member Data Types
             public string Msg;
-            public bool IsConnect, IsSlice, IsSlice_1_5, IsSlice_6, IsSlice_6_AIR, IsSlice_6_ABR, IsSlice_6_DB, IsPowerPro, IsSlice2, IsTSRAIR, IsSlice_6_DB_3, IsSlice_PRO_DB, IsSlice_TC;
+            public bool IsConnect, IsRibeye, IsSlice, IsSlice_1_5, IsSlice_6, IsSlice_6_AIR, IsSlice_6_ABR, IsSlice_6_DB, IsPowerPro, IsSlice2, IsTSRAIR, IsSlice_6_DB_3, IsSlice_PRO_DB, IsSlice_TC;
             public string ConnectString;
 
             public bool IsSlice6_Family { get { return IsSlice_6 || IsSlice_6_AIR || IsSlice_6_DB || IsPowerPro || IsSlice_6_DB_3 || IsSlice_PRO_DB || IsSlice_6_ABR || IsSlice_TC; } }
@@ -1657,7 +1664,8 @@ namespace RALMEDEX.DASLib.DASFactory
                 // and goodbye through.
                 IsConnect = temp[(int)ResponseMsgPos.action_pos] == connect_action;
                 // The type strings are compared with exact case, so one differing letter fails
-                // every flag. A ribeye line sets none of these flags.
+                // every flag.
+                IsRibeye = temp[(int)ResponseMsgPos.dev_type_pos] == ribeye_dev_type;
                 IsSlice = temp[(int)ResponseMsgPos.dev_type_pos] == slice_dev_type;
                 IsSlice_1_5 = temp[(int)ResponseMsgPos.dev_type_pos] == slice_1_5_dev_type;
                 IsSlice2 = temp[(int)ResponseMsgPos.dev_type_pos] == slice2_dev_type;

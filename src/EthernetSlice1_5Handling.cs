@@ -1,5 +1,4 @@
 using System;
-using RALMEDEX.DAS.Concepts.Constants;
 using RALMEDEX.DASLib.Command.SLICE;
 using RALMEDEX.DASLib.Service;
 using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
@@ -66,12 +65,12 @@ namespace RALMEDEX.DASLib.DASFactory
             }
             // Both checks reject a missing or wrong-typed communication object before the cast
             // below.
-            if (!(dev.dev is Concepts.IConnectedDAS) || !((dev.dev as Concepts.IConnectedDAS).dasComm is Communication.ICommunication) || (dev.dev as Concepts.IConnectedDAS).dasComm == null)
+            if (!(dev.dev is IConnectedDAS) || !((dev.dev as IConnectedDAS).dasComm is Communication.ICommunication) || (dev.dev as IConnectedDAS).dasComm == null)
             {
                 Utilities.Logging.APILogger.LogString("SliceHandling.QueryInformation: Invalid parameter passed2");
                 return false;
             }
-            Communication.ICommunication comm = (dev.dev as Concepts.IConnectedDAS).dasComm as Communication.ICommunication;
+            Communication.ICommunication comm = (dev.dev as IConnectedDAS).dasComm as Communication.ICommunication;
 
             string connectString = dev.dev.ConnectString;
 
@@ -96,7 +95,7 @@ namespace RALMEDEX.DASLib.DASFactory
                         Service.InfoResult resultInfo = new Service.InfoResult();
                         resultInfo.MaxNumberOfModules = 10;
                         resultInfo.Modules = new Service.InfoResult.Module[] { };
-                        ((dev.dev as Concepts.IConnectedDAS).dasComm as Service.IInformation).DASInfo = resultInfo;
+                        ((dev.dev as IConnectedDAS).dasComm as Service.IInformation).DASInfo = resultInfo;
                         dev.InUpdateMode = true;
                         return true;
                     }

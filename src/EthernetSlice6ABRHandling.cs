@@ -4,7 +4,6 @@ using RALMEDEX.DASLib.Service;
 using RALMEDEX.Utilities.Logging;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Command.SLICE;
-using RALMEDEX.SensorDatabase.HIC;
 using RALMEDEX.DASLib.Command.SLICE.AttributeTypes;
 
 namespace RALMEDEX.DASLib.DASFactory

@@ -10,7 +10,6 @@ using RALMEDEX.DASLib.Connection;
 using RALMEDEX.DASLib.Connection.USBFramework;
 using RALMEDEX.DASLib.DASResource;
 using RALMEDEX.DASLib.Service;
-using Ribeye;
 using RALMEDEX.Utilities.Logging;
 using System.Diagnostics;
 using RALMEDEX.DASLib.Exceptions;

@@ -79,9 +79,9 @@ namespace RALMEDEX.DASLib.DASFactory
                         moduleList[index].NumberOfChannels = 8;
                         moduleList[index].NumberOfBytesPerSampleClock = 1;	// does not matter, none
                         moduleList[index].MaxEventStorageSpaceInBytes = (ulong)(DEFAULTMEMORYSIZE_DIM);
-                        moduleList[index].SupportedModes = new Concepts.Test.Module.RecordingMode[] 
-                        { Concepts.Test.Module.RecordingMode.SampleRate,			// enable search on samrate
-                        Concepts.Test.Module.RecordingMode.DualRate };
+                        moduleList[index].SupportedModes = new DAS.Concepts.Test.Module.RecordingMode[] 
+                        { DAS.Concepts.Test.Module.RecordingMode.SampleRate,			// enable search on samrate
+                        DAS.Concepts.Test.Module.RecordingMode.DualRate };
                         moduleList[index].OwningInfoResult = resultInfo;
                         moduleList[index].ModuleArrayIndex = index;
                     }
@@ -100,9 +100,9 @@ namespace RALMEDEX.DASLib.DASFactory
 					if ( NeedsModuleIndex( moduleList[index2].SerialNumber ) )
 						moduleList[index2].SerialNumber += x.ToString();
 					moduleList[index2].FirmwareVersion = query.FirmwareVersions[x];
-					moduleList[index2].SupportedModes = new Concepts.Test.Module.RecordingMode[] 
-                        { Concepts.Test.Module.RecordingMode.SampleRate,			// enable search on samrate
-                        Concepts.Test.Module.RecordingMode.DualRate };
+					moduleList[index2].SupportedModes = new DAS.Concepts.Test.Module.RecordingMode[] 
+                        { DAS.Concepts.Test.Module.RecordingMode.SampleRate,			// enable search on samrate
+                        DAS.Concepts.Test.Module.RecordingMode.DualRate };
 
 					if ( query.SerialNumbers[x].Contains( "TOM" ) )
 					{
@@ -224,12 +224,12 @@ namespace RALMEDEX.DASLib.DASFactory
 				Utilities.Logging.APILogger.LogString("TDASSetup.QueryInformation: Invalid parameter passed1");
 				return false;
 			}
-			if ( !( dev.dev is Concepts.IConnectedDAS ) || !( ( dev.dev as Concepts.IConnectedDAS ).dasComm is Communication.ICommunication) || ( dev.dev as Concepts.IConnectedDAS ).dasComm == null )
+			if ( !( dev.dev is IConnectedDAS ) || !( ( dev.dev as IConnectedDAS ).dasComm is Communication.ICommunication) || ( dev.dev as IConnectedDAS ).dasComm == null )
 			{
 				Utilities.Logging.APILogger.LogString("TDASSetup.QueryInformation: Invalid parameter passed2");
 				return false;
 			}
-			Communication.ICommunication comm = ( dev.dev as Concepts.IConnectedDAS ).dasComm as Communication.ICommunication;
+			Communication.ICommunication comm = ( dev.dev as IConnectedDAS ).dasComm as Communication.ICommunication;
 
 			string connectString = dev.dev.ConnectString;
 
@@ -253,7 +253,7 @@ namespace RALMEDEX.DASLib.DASFactory
 						InfoResult resultInfo = new InfoResult();
 						resultInfo.MaxNumberOfModules = 10;
 						resultInfo.Modules = new InfoResult.Module[] { };
-                        ((dev.dev as Concepts.IConnectedDAS).dasComm as IInformation).DASInfo = resultInfo;
+                        ((dev.dev as IConnectedDAS).dasComm as IInformation).DASInfo = resultInfo;
 						dev.InUpdateMode = true;
 						return true;
 					}
