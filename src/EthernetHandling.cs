@@ -384,10 +384,12 @@ namespace RALMEDEX.DASLib.DASFactory
                     if (slicedbHost != null)
                         using (var con = _sock = new DistributorSocket(slicedbHost, factory.HostIpAddress, ref _slicedbCanConnect, ref _slicedbCanConnectEvent, "logs", _bKillSliceDBThread))
                         {
-                            // The command-port state is set for each socket, so each reconnect can
-                            // inject the command-port message again.
+                            // The command-port state and the keep-alive idle time are set for each
+                            // socket, so each reconnect can inject the command-port message again and
+                            // reads the distributor's hello lines before any keep-alive request.
                             CommandPortConnected = false;
                             bool commandPortCreated = false;
+                            lastUpdate = DateTime.Now;
                             while (_sock.IsConnected())
                             {
                                 // data is empty at this point, so the IsValidMsg test below is
