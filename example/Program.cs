@@ -44,6 +44,14 @@ internal static class Program
 
     private static void Changed(string what)
     {
+        lock (typeof(Program))
+        {
+            Print(what);
+        }
+    }
+
+    private static void Print(string what)
+    {
         Console.WriteLine(what + "; units now:");
         foreach (IDASCommunication das in _factory.GetSortedDASList())
         {
