@@ -12,6 +12,7 @@ using Factory = RALMEDEX.DASLib.DASFactory.DASFactory;
 internal static class Program
 {
     private static Factory _factory;
+    private static readonly object PrintLock = new object();
 
     private static void Main(string[] args)
     {
@@ -44,7 +45,7 @@ internal static class Program
 
     private static void Changed(string what)
     {
-        lock (typeof(Program))
+        lock (PrintLock)
         {
             Print(what);
         }
