@@ -59,16 +59,29 @@ namespace RALMEDEX.DASLib.DASFactory.Tests
         [Fact]
         public void RefreshFinishesOnceAndRefusesASecondMeanwhile()
         {
-            using (var h = new Harness("unit tdas {host}:8000\n  serial TD-7101\n"))
+            using (var h = new Harness("unit usb-slice1_5 usb\n  serial U15-7101\n", withFactory: false))
             {
-                h.Factory.TDASHostNames = new[] { h.Host };
+                // USB on; no message loop runs on this thread, so only a refresh connects the unit.
+                h.Use(new DASFactory(false, false));
+                Exception meanwhile = null;
+                h.Factory.DeviceArrived += (sender, e) =>
+                {
+                    try
+                    {
+                        h.Factory.Refresh(() => { });
+                    }
+                    catch (Exception ex)
+                    {
+                        meanwhile = ex;
+                    }
+                };
                 int finished = 0;
                 h.Factory.Refresh(() => Interlocked.Increment(ref finished));
-                Assert.Throws<BusyException>(() => h.Factory.Refresh(() => { }));
-                Assert.Throws<ArgumentException>(() => h.Factory.Refresh(null));
 
                 Assert.True(Harness.WaitFor(() => finished == 1), "the refresh did not finish");
-                h.WaitForUnit("TD-7101");
+                Assert.NotNull(h.Unit("U15-7101"));
+                Assert.IsType<BusyException>(meanwhile);
+                Assert.Throws<ArgumentException>(() => h.Factory.Refresh(null));
                 Thread.Sleep(500);
                 Assert.Equal(1, finished);
             }
