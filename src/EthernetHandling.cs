@@ -384,12 +384,14 @@ namespace RALMEDEX.DASLib.DASFactory
                     if (slicedbHost != null)
                         using (var con = _sock = new DistributorSocket(slicedbHost, factory.HostIpAddress, ref _slicedbCanConnect, ref _slicedbCanConnectEvent, "logs", _bKillSliceDBThread))
                         {
-                            // The command-port state and the keep-alive idle time are set for each
-                            // socket, so each reconnect can inject the command-port message again and
-                            // reads the distributor's hello lines before any keep-alive request.
+                            // The command-port state, the keep-alive idle time and the disconnect
+                            // request are set for each socket. Each reconnect injects the command-port
+                            // message again, reads the distributor's hello lines before any keep-alive
+                            // request, and is not dropped for a request made on an earlier socket.
                             CommandPortConnected = false;
                             bool commandPortCreated = false;
                             lastUpdate = DateTime.Now;
+                            _slicedbShouldDisconnect = false;
                             while (_sock.IsConnected())
                             {
                                 // data is empty at this point, so the IsValidMsg test below is
@@ -588,9 +590,15 @@ namespace RALMEDEX.DASLib.DASFactory
                 case ConnectedDevice.DASType.ETHERNET_RIBEYE:
                     foreach (var KVP in _connectedDBDevices)
                     {
-                        devs.AddRange(from msg in KVP.Value
+                        var listEt = (from msg in KVP.Value
                                       where msg.IsRibeye
                                       select msg.ConnectString);
+
+                        if ((listEt != null) &&
+                           (listEt.Count() > 0))
+                        {
+                            devs.AddRange(listEt.ToArray());
+                        }
                     }
                     break;
                 case ConnectedDevice.DASType.ETHERNET_SLICE1_5:

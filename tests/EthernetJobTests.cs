@@ -135,16 +135,21 @@ unit slice6base {host}:9001
         {
             using (var h = new Harness(CommandPort))
             {
+                string log = Path.Combine(Environment.CurrentDirectory, "logs", h.Host + ".log");
+                File.Delete(log);
                 h.ListenToDistributor();
                 h.WaitForUnit("SDB-1000");
                 h.World.Execute("send " + h.Host + " hello nosuchunit " + h.Host + ":9009");
-                string log = Path.Combine(Environment.CurrentDirectory, "logs", h.Host + ".log");
-                Assert.True(Harness.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("<- hello nosuchunit")), "line not logged");
+                string[] lines = null;
+                int at = -1;
                 Assert.True(Harness.WaitFor(() =>
                 {
-                    string text = File.ReadAllText(log);
-                    return text.IndexOf("-> NAK", text.IndexOf("<- hello nosuchunit")) > 0;
-                }), "no NAK after the invalid line");
+                    try { lines = File.ReadAllLines(log); }
+                    catch (IOException) { return false; }
+                    at = Array.FindIndex(lines, line => line.Contains("<- hello nosuchunit"));
+                    return at >= 0 && at + 1 < lines.Length;
+                }), "the line and its answer are not logged");
+                Assert.EndsWith("-> NAK", lines[at + 1]);
             }
         }
 
@@ -198,19 +203,27 @@ unit slice6base {host}:9002
         }
 
         [Fact]
-        public void AFamilyUnitThatDropsItsLinkIsReportedRemoved()
+        public void AFamilyUnitThatDropsItsLinkIsReportedRemovedAndTheUnitsAreListedAgain()
         {
             using (var h = new Harness(CommandPort + @"
 unit tsrair {host}:9001
   serial TSR-1601
+unit slice6base {host}:9002
+  serial S6-1602
 "))
             {
                 h.ListenToDistributor();
                 h.WaitForUnit("TSR-1601");
+                h.WaitForUnit("S6-1602");
                 int removed = h.Removed;
                 h.World.Execute("drop TSR-1601");
-                Assert.True(Harness.WaitFor(() => h.Removed > removed), "no DeviceRemoved");
-                Assert.Null(h.Unit("TSR-1601"));
+                // One removal for the unit, one for the distributor link it drops.
+                Assert.True(Harness.WaitFor(() => h.Removed >= removed + 2), "no DeviceRemoved");
+                Assert.True(Harness.WaitFor(() => h.Unit("S6-1602") != null && h.Unit("TSR-1601") != null), "the units are not listed again");
+                removed = h.Removed;
+                Thread.Sleep(5000);
+                Assert.Equal(removed, h.Removed);
+                Assert.Equal(new[] { "S6-1602", "SDB-1000", "TSR-1601" }, h.Serials().OrderBy(s => s).ToArray());
             }
         }
     }
