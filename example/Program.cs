@@ -24,6 +24,8 @@ internal static class Program
         {
             Thread.Sleep(50);
         }
+        // The library scans USB only on Refresh or on a plug event: this lists the units plugged at start.
+        Refresh();
         if (args.Length > 0 && args[0] != "-")
         {
             _factory.SliceDBHostNames = new[] { args[0] };
@@ -36,11 +38,23 @@ internal static class Program
         string line;
         while ((line = Console.ReadLine()) != null && line.Trim() != "q")
         {
-            _factory.Refresh(() => Changed("refreshed"));
+            Refresh();
         }
         _factory.DetachAllDevices();
         _factory.Dispose();
         Environment.Exit(0);
+    }
+
+    private static void Refresh()
+    {
+        try
+        {
+            _factory.Refresh(() => Changed("refreshed"));
+        }
+        catch (BusyException)
+        {
+            Console.WriteLine("a refresh is still running");
+        }
     }
 
     private static void Changed(string what)

@@ -591,6 +591,11 @@ namespace RALMEDEX.DASLib.DASFactory
             // TakeOwnership on the form is never set, so it is false here, and ownership is taken
             // once in the constructor rather than again in Init. USB handling is always enabled on
             // this path.
+            // Under Mono the settings above recreate the window, which raises Load again inside
+            // this one. Init runs only once, or a second set of handlers would replace the first
+            // while the first still gets the device messages.
+            if (_hiddenForm.Factory.InitComplete)
+                return;
             _hiddenForm.Factory.Init(_hiddenForm.InUtilityMode, _hiddenForm.TakeOwnership, true);
         }
 

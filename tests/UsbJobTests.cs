@@ -31,7 +31,9 @@ unit usb-slice1_5 usb
                 IDASCommunication das = h.WaitForUnit("U15-6001");
                 Assert.IsType<WinUSBSlice1_5>(das);
                 Assert.Single(das.DASInfo.Modules);
-                Assert.True(h.Arrived >= 1);
+                // One factory connects a plugged unit once.
+                Thread.Sleep(1000);
+                Assert.Equal(1, h.Arrived);
 
                 h.World.Execute("unplug U15-6001");
                 Assert.True(Harness.WaitFor(() => h.Removed >= 1 && h.Unit("U15-6001") == null), "no removal");
