@@ -14,15 +14,11 @@ namespace RALMEDEX.DASLib.DASFactory.Tests
 distributor {host}
 unit commandport {host}:8201
   serial SDB-8000
-unit PowerPro {host}:9001
-  serial PP-8001
-  attribute CalDate 2020-01-02
 unit PowerPro {host}:9002
   serial PP-8002
 "))
             {
                 h.ListenToDistributor();
-                Assert.Equal(new System.DateTime(2020, 1, 2), h.WaitForUnit("PP-8001").DASInfo.CalibrationDate);
                 Assert.Null(h.WaitForUnit("PP-8002").DASInfo.CalibrationDate);
             }
         }

@@ -1,4 +1,3 @@
-using System;
 using RALMEDEX.DASLib.Communication;
 
 namespace RALMEDEX.DASLib.Command
