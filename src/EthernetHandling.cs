@@ -385,9 +385,9 @@ namespace RALMEDEX.DASLib.DASFactory
                         using (var con = _sock = new DistributorSocket(slicedbHost, factory.HostIpAddress, ref _slicedbCanConnect, ref _slicedbCanConnectEvent, "logs", _bKillSliceDBThread))
                         {
                             // The command-port state, the keep-alive idle time and the disconnect
-                            // request are set for each socket. Each reconnect injects the command-port
-                            // message again, reads the distributor's hello lines before any keep-alive
-                            // request, and is not dropped for a request made on an earlier socket.
+                            // request start over with each socket, so each new socket injects the
+                            // command-port message again, reads hello lines before any keep-alive
+                            // request and is not dropped for a request made on an earlier socket.
                             CommandPortConnected = false;
                             bool commandPortCreated = false;
                             lastUpdate = DateTime.Now;
