@@ -76,8 +76,8 @@ namespace RALMEDEX.DASLib.DASFactory
         }
 
         /// <summary>
-        /// Blank or null lines are skipped. A successful read resets the error count, so only 2
-        /// IOExceptions in a row, or stopFlag, end the read with false.
+        /// Blank lines are skipped. A successful read resets the error count, so only 2
+        /// IOExceptions in a row, the end of the stream, or stopFlag end the read with false.
         /// </summary>
         public bool ReadLine(ref string target, ref bool stopFlag)
         {
@@ -90,7 +90,8 @@ namespace RALMEDEX.DASLib.DASFactory
                     sLine = _reader.ReadLine();
                     if (sLine == null)
                     {
-                        sLine = string.Empty;
+                        // The distributor closed the link.
+                        return false;
                     }
                     else
                     {
@@ -138,9 +139,13 @@ namespace RALMEDEX.DASLib.DASFactory
             string answer = "";
             while (string.IsNullOrWhiteSpace(answer))
             {
-                // Uses the 9 s read timeout. A null reply at end of stream keeps the loop
-                // spinning.
+                // Uses the 9 s read timeout. At the end of the stream the answer is not cached,
+                // and the next ReadLine reports the closed link.
                 answer = _reader.ReadLine();
+                if (answer == null)
+                {
+                    return false;
+                }
             }
             Log(answer, true);
             if (answer.Contains("heartbeat"))
@@ -166,16 +171,16 @@ namespace RALMEDEX.DASLib.DASFactory
 
             try
             {
-                // ':' in the host name is replaced so the file name is valid. The replace covers
-                // the whole path, including the folder.
-                _logger = new TextLogger(string.Format("{1}\\{0}.log", hostName, logFolder).Replace(":", "_"), WriteCycleExceptionHandler, MAX_LOG_SIZE_BYTES);
+                // ':' in the host name is replaced so the file name is valid; the folder is kept
+                // as given.
+                _logger = new TextLogger(string.Format("{1}\\{0}.log", hostName.Replace(":", "_"), logFolder), WriteCycleExceptionHandler, MAX_LOG_SIZE_BYTES);
             }
             catch (Exception e)
             {
                 APILogger.Log("exception setting up heartbeat logger", e);
             }
             _sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
-			_sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
+			_sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, true);
 			_sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
 			uint dummy = 0;//dummy variable
 			byte[] inOptionValues = new byte[Marshal.SizeOf(dummy) * 3];//allocate a byte array for the struct data
@@ -251,7 +256,7 @@ namespace RALMEDEX.DASLib.DASFactory
                     BitConverter.GetBytes((uint)iKeepAliveTime).CopyTo(inOptionValues, Marshal.SizeOf(dummy));
                     BitConverter.GetBytes((uint)iKeepAliveInterval).CopyTo(inOptionValues, Marshal.SizeOf(dummy) * 2);
                     _sock.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);
-                    _sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
+                    _sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, true);
 					if (!String.IsNullOrEmpty(hostIPAddress))
 					{
 						_sock.Bind(new IPEndPoint(IPAddress.Parse(hostIPAddress), 0));
@@ -263,6 +268,10 @@ namespace RALMEDEX.DASLib.DASFactory
                     {
                         return;
                     }
+                    // A connect that throws at once (a host that does not resolve, a failed bind)
+                    // is logged and retried after the same 2 s as a connect that times out.
+                    APILogger.Log("connecting to distributor", hostName, "failed:", e.Message);
+                    whKillMe.WaitOne(2000, false);
                 }
             } while (!_sock.Connected && !whKillMe.WaitOne(10, false));
             // If the kill event stops the loop, _reader and _writer are left null, so callers must
@@ -284,10 +293,12 @@ namespace RALMEDEX.DASLib.DASFactory
         {
             try
             {
-                if (_sock == null || !_sock.Connected) return;
-                _sock.Disconnect(false);
+                if (_sock == null) return;
+                if (_sock.Connected) _sock.Disconnect(false);
                 _sock.Close();
                 _sock = null;
+                _reader?.Dispose();
+                _writer?.Dispose();
             }
             catch (Exception)
             {

@@ -61,6 +61,11 @@ namespace RALMEDEX.DASLib.DASFactory
             = new Dictionary<string, List<DistributorMsg>>();
 
         /// <summary>
+        /// The listener thread changes the map while the update passes read it; both hold this lock.
+        /// </summary>
+        private readonly object _connectedDBDevicesLock = new object();
+
+        /// <summary>
         /// After cleaning up the current thread (SlicePlusDBHostName), this determins if the
         /// program should try to start a new SlicePlusDBHostName thread
         /// </summary>
@@ -122,8 +127,8 @@ namespace RALMEDEX.DASLib.DASFactory
             get { return _sliceDBHostName; }
             set
             {
-                // The new host is stored before the old listener is stopped. A listener started
-                // below reads this field as soon as it runs.
+                // The new host is stored before the old listener is stopped, and again once it has
+                // stopped. A listener started below reads this field as soon as it runs.
                 _sliceDBHostName = value;
                 //Stop the thread if we started one
                 if (_slicedbListenerThread == null)
@@ -142,10 +147,10 @@ namespace RALMEDEX.DASLib.DASFactory
                     _slicedbSignalEvent.Reset();                    
                     _bKillSliceDBThread.Set();
                     _bRunSliceDBThread = false;
-                    // The listener's finally block sets _sliceDBHostName to null. That happens
-                    // before this wait returns, so the stored value is cleared by the time the
-                    // setter goes on.
+                    // The listener's finally block sets _sliceDBHostName to null before this wait
+                    // returns, so the new value is stored again for the listener started below.
                     _slicedbSignalEvent.WaitOne();
+                    _sliceDBHostName = value;
                     
                     //If we stopped and no longer need to start, return
                     if (string.IsNullOrEmpty(value))
@@ -318,38 +323,41 @@ namespace RALMEDEX.DASLib.DASFactory
         /// <returns>Return true if we need to update our list of connected devices, otherwise return false</returns>
         private bool UpdateConnectedDBDevices(string name, DistributorMsg msg)
         {
-            // The first message for a host seeds the list with a copy whose IsConnect flag is
-            // flipped. That seed stays as the first item, and GetConnectedEthernetDeviceSDBString
-            // reads the model flags from it through First().
-            if (!_connectedDBDevices.ContainsKey(name))
+            lock (_connectedDBDevicesLock)
             {
-                DistributorMsg toAdd = new DistributorMsg(msg.Msg) { IsConnect = !msg.IsConnect };
+                // The first message for a host seeds the list with a copy whose IsConnect flag is
+                // flipped. That seed stays as the first item, and GetConnectedEthernetDeviceSDBString
+                // reads the model flags from it through First().
+                if (!_connectedDBDevices.ContainsKey(name))
+                {
+                    DistributorMsg toAdd = new DistributorMsg(msg.Msg) { IsConnect = !msg.IsConnect };
 
-                List<DistributorMsg> l = new List<DistributorMsg> { toAdd };
-                _connectedDBDevices.Add(name, l);
-            }
+                    List<DistributorMsg> l = new List<DistributorMsg> { toAdd };
+                    _connectedDBDevices.Add(name, l);
+                }
 
-            if (msg.IsConnect)
-            {
-                // Returning false on a connect already in the list stops a repeated hello from
-                // queueing another connect pass.
-                if (_connectedDBDevices[name].Contains(msg))
-                    return false;
-                _connectedDBDevices[name].Add(msg);
-            }
-            else
-            {
-                // The loop walks backwards so RemoveAt does not shift entries it has yet to check.
-                // Every entry with the same connect string is removed, including the seed when its
-                // string matches.
-                for (int i = _connectedDBDevices[name].Count - 1; i >= 0; i--)
-                    if (_connectedDBDevices[name][i].ConnectString == msg.ConnectString)
-                        _connectedDBDevices[name].RemoveAt(i);
-            }
+                if (msg.IsConnect)
+                {
+                    // Returning false on a connect already in the list stops a repeated hello from
+                    // queueing another connect pass. Messages are compared by their text.
+                    if (_connectedDBDevices[name].Exists(m => m.IsConnect && m.Msg == msg.Msg))
+                        return false;
+                    _connectedDBDevices[name].Add(msg);
+                }
+                else
+                {
+                    // The loop walks backwards so RemoveAt does not shift entries it has yet to check.
+                    // Every entry with the same connect string is removed, including the seed when its
+                    // string matches.
+                    for (int i = _connectedDBDevices[name].Count - 1; i >= 0; i--)
+                        if (_connectedDBDevices[name][i].ConnectString == msg.ConnectString)
+                            _connectedDBDevices[name].RemoveAt(i);
+                }
 
-            // Any goodbye returns true, even when nothing matched, so the caller still queues a
-            // disconnect pass.
-            return true;
+                // Any goodbye returns true, even when nothing matched, so the caller still queues a
+                // disconnect pass.
+                return true;
+            }
         }
 
         public bool KeepAliveEnabled { get; private set; }
@@ -420,15 +428,20 @@ namespace RALMEDEX.DASLib.DASFactory
                                 }
 
                                 // A failed read is treated as losing the distributor. Every
-                                // tracked device is dropped and the factory is told something was
-                                // removed.
+                                // tracked device is dropped and disposed, and the factory is told
+                                // something was removed.
                                 if (!_sock.ReadLine(ref data, ref should_disconnect))
                                 {
                                     APILogger.Log("failed to get a timely message from heartbeat port: ", slicedbHost);
+                                    List<ConnectedDevice> lost;
                                     lock (ConnectedDevicesLock)
                                     {
+                                        lost = new List<ConnectedDevice>(ConnectedDevices);
                                         ConnectedDevices.Clear();
                                     }
+                                    // Their links are closed too, outside the lock as in
+                                    // DetachAllDevices.
+                                    lost.ForEach(dev => dev.Dispose());
 
                                     factory.ReportRemoved();
 
@@ -511,11 +524,15 @@ namespace RALMEDEX.DASLib.DASFactory
                 }
                 catch (ThreadAbortException)
                 {
-                    // An abort ends the outer loop. Other exceptions are swallowed, and the loop
-                    // tries to reconnect while the run flag holds.
+                    // An abort ends the outer loop. Other exceptions are logged, and the loop
+                    // tries to reconnect after a second while the run flag holds.
                     break;
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    APILogger.Log("distributor link to", slicedbHost, "failed:", e.Message);
+                    _bKillSliceDBThread.WaitOne(1000, false);
+                }
                 finally
                 {
                     // Devices are kept when handing off to keep-alive. In every other exit the map
@@ -524,11 +541,14 @@ namespace RALMEDEX.DASLib.DASFactory
                     {
                         RemoveAll();
                     }
-                    // Clearing these fields and then signalling is the other half of the setter's
-                    // handshake. The setter relies on the thread field being null once the wait
-                    // returns.
-                    _slicedbListenerThread = null;
-                    _sliceDBHostName = null;
+                    // Clearing these fields when the loop ends, and then signalling, is the other
+                    // half of the setter's handshake. The setter relies on the thread field being
+                    // null once the wait returns. A listener that reconnects keeps both.
+                    if (!_bRunSliceDBThread)
+                    {
+                        _slicedbListenerThread = null;
+                        _sliceDBHostName = null;
+                    }
                     _slicedbSignalEvent.Set();
                 }
 
@@ -569,6 +589,7 @@ namespace RALMEDEX.DASLib.DASFactory
                 return devs;
             }
 
+            lock (_connectedDBDevicesLock)
             switch (dasType)
             {
                 case ConnectedDevice.DASType.ETHERNET_SLICE:
@@ -787,12 +808,13 @@ namespace RALMEDEX.DASLib.DASFactory
             {
                 return devs;
             }
+            lock (_connectedDBDevicesLock)
             foreach (var KVP in _connectedDBDevices)
             {
                 // The model is judged from the seed message only. A host whose first unit was
                 // SLICE6-family or TSRAIR gets no command-port entry, even if other models appear
-                // later.
-                if (KVP.Value.First().IsSlice6_Family || KVP.Value.First().IsTSRAIR)
+                // later. A list emptied by goodbyes has no model to judge and keeps its entry.
+                if (KVP.Value.Count > 0 && (KVP.Value.First().IsSlice6_Family || KVP.Value.First().IsTSRAIR))
                 {
                     // SLDB commands should only be open with the boot loader on a legacy
                     // DAS as they can change the ip address. For SLD6, this isn't possible
@@ -820,8 +842,13 @@ namespace RALMEDEX.DASLib.DASFactory
                 return devs;
             }
 
-            // ToArray takes a snapshot without ConnectedDevicesLock.
-            foreach (var d in ConnectedDevices.ToArray())
+            // The snapshot is taken under ConnectedDevicesLock.
+            ConnectedDevice[] snapshot;
+            lock (ConnectedDevicesLock)
+            {
+                snapshot = ConnectedDevices.ToArray();
+            }
+            foreach (var d in snapshot)
             {
                 if (d.dev.Comm.Connected)
                 {
@@ -873,7 +900,12 @@ namespace RALMEDEX.DASLib.DASFactory
                 return devs;
             }
 
-            foreach (var d in ConnectedDevices.ToArray())
+            ConnectedDevice[] snapshot;
+            lock (ConnectedDevicesLock)
+            {
+                snapshot = ConnectedDevices.ToArray();
+            }
+            foreach (var d in snapshot)
             {
 
                 if (d.dev.Comm.Connected && d.dastype == ConnectedDevice.DASType.SLICE_DB)
@@ -1582,7 +1614,10 @@ namespace RALMEDEX.DASLib.DASFactory
         {
             // This clears only the announced map and queues a disconnect pass. Devices that are no
             // longer announced are then removed by that pass.
-            this._connectedDBDevices.Clear();
+            lock (_connectedDBDevicesLock)
+            {
+                this._connectedDBDevices.Clear();
+            }
             SerialUpdateActionQueue.EnqueueDisconnect();
         }
 

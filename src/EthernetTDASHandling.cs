@@ -236,8 +236,11 @@ namespace RALMEDEX.DASLib.DASFactory
         {
             // The setter has already waited for the previous listener (up to 3 s) before this
             // thread starts. Clearing here means each listener run starts with empty lists.
-            _connectedTDAS.Clear();
-            _ActiveDAS.Clear();
+            lock (_ConnectedDASLock)
+            {
+                _connectedTDAS.Clear();
+                _ActiveDAS.Clear();
+            }
             _bKeepGoing = true;
 
             // The setter is released here, before the sockets exist, so it returns while the first
@@ -293,8 +296,13 @@ namespace RALMEDEX.DASLib.DASFactory
             }
             finally
             {
-                // Whatever way the thread ends, it queues a disconnect of all devices and clears
-                // the host list, so a later setter call always starts a fresh listener.
+                // Whatever way the thread ends, it stops its probes, queues a disconnect of all
+                // devices and clears the host list, so a later setter call always starts a fresh
+                // listener.
+                foreach (TDASSocket socket in _sockets ?? new TDASSocket[0])
+                {
+                    socket.Dispose();
+                }
                 RemoveAll();
                 TDASListenerThread = null;
                 _TDASHostNames = null;
@@ -332,8 +340,13 @@ namespace RALMEDEX.DASLib.DASFactory
                     return ret;
                 }
             }
-            // ConnectedDevices is read through ToArray without ConnectedDevicesLock.
-            foreach (ConnectedDevice device in ConnectedDevices.ToArray())
+            // ConnectedDevices is read through a snapshot taken under ConnectedDevicesLock.
+            ConnectedDevice[] snapshot;
+            lock (ConnectedDevicesLock)
+            {
+                snapshot = ConnectedDevices.ToArray();
+            }
+            foreach (ConnectedDevice device in snapshot)
             {
                 if (slice)
                 {
@@ -410,8 +423,11 @@ namespace RALMEDEX.DASLib.DASFactory
         private void RemoveAll()
         {
             SerialUpdateActionQueue.EnqueueDisconnect();
-            _connectedTDAS.Clear();
-            _ActiveDAS.Clear();
+            lock (_ConnectedDASLock)
+            {
+                _connectedTDAS.Clear();
+                _ActiveDAS.Clear();
+            }
         }
 
         public override void UpdateDeviceSetups()
@@ -436,6 +452,7 @@ namespace RALMEDEX.DASLib.DASFactory
         {
             private volatile bool _haveConnected;
             private volatile bool _connectStarted;
+            private volatile bool _disposed;
 
             private readonly SocketConnected _sockConnect;
             private readonly SocketDisconnected _sockDisconnect;
@@ -481,17 +498,26 @@ namespace RALMEDEX.DASLib.DASFactory
                 catch (SocketException)
                 {
                     // On failure it reports a disconnect and retries after 100 ms. While the host
-                    // stays unreachable this loop keeps going, and _connectStarted stays true.
+                    // stays unreachable this loop keeps going, and _connectStarted stays true,
+                    // until the probe is disposed.
                     Thread.Sleep(100);
+                    if (_disposed)
+                    {
+                        return;
+                    }
                     _sockDisconnect(this);
                     Connect();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Disposed while connecting: the probe ends here.
                 }
             }
 
             private void CreateSocket()
             {
                 _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
-                _socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
+                _socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, true);
                 _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
 
 				uint dummy = 0;//dummy variable
@@ -591,6 +617,7 @@ namespace RALMEDEX.DASLib.DASFactory
 
             public void Dispose()
             {
+                _disposed = true;
                 try
                 {
                     // Probe sockets are set to null after a successful connect. The empty catch

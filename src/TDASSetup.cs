@@ -148,7 +148,7 @@ namespace RALMEDEX.DASLib.DASFactory
 							resultInfo.MaxEventStorageSpaceInBytes = query_mem.AvailableRamBytes;
 							// A Slice module takes its memory and sample clock size from device
 							// level, so the module value is cleared; XML output cannot hold both.
-							resultInfo.NumberOfBytesPerSampleClock = 64;
+							resultInfo.NumberOfBytesPerSampleClock = 2;	// constants from the spec, not explained, but need to match DS
 							moduleList[index2].NumberOfBytesPerSampleClock = null; // clear the number or it puts XML malformed - can't have both
 							moduleList[index2].NumberOfBytesPerSampleClock = null; // clear the number or it puts XML malformed - can't have both
 						}

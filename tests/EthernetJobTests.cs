@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using RALMEDEX.DASLib.Communication;
 using RALMEDEX.DASLib.Service;
@@ -169,6 +171,51 @@ unit slice6base {host}:9001
 
                 h.World.Execute("distributor start " + h.Host);
                 h.WaitForUnit("S6-1401");
+                Assert.Equal(new[] { h.Host }, h.Factory.SliceDBHostNames);
+                // The link of the dropped unit is closed: only the new one stays open.
+                Assert.True(Harness.WaitFor(() => h.World.Execute("list").Contains("S6-1401 slice6base " + h.Host + ":9001 listening, announced, 1 connection(s)"), 5),
+                    h.World.Execute("list"));
+            }
+        }
+
+        private static TcpClient Accept(TcpListener listener)
+        {
+            var accept = listener.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(20000), "the distributor was not dialled again");
+            return accept.Result;
+        }
+
+        [Fact]
+        public void ADistributorThatClosesTheLinkIsDialledAgain()
+        {
+            using (var h = new Harness(""))
+            {
+                var distributor = new TcpListener(IPAddress.Parse(h.Host), 8200);
+                distributor.Start();
+                try
+                {
+                    h.ListenToDistributor();
+                    Accept(distributor).Close();
+                    // This link closes on the keep-alive request, asked for after 5 s without a hello.
+                    using (TcpClient link = Accept(distributor))
+                    {
+                        var writer = new StreamWriter(link.GetStream()) { AutoFlush = true };
+                        var reader = new StreamReader(link.GetStream());
+                        writer.WriteLine("heartbeat");
+                        Thread.Sleep(6000);
+                        writer.WriteLine("heartbeat");
+                        string line;
+                        while ((line = reader.ReadLine()) != null && line != "<5,3,2>")
+                        {
+                        }
+                        Assert.Equal("<5,3,2>", line);
+                    }
+                    Accept(distributor).Close();
+                }
+                finally
+                {
+                    distributor.Stop();
+                }
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using RALMEDEX.DASLib.Service;
 using Xunit;
 using ModuleType = RALMEDEX.DASLib.Service.InfoResult.Module.ModuleType;
@@ -32,6 +33,14 @@ unit tdas {host}:8000
                 Assert.Equal(16, das.DASInfo.Modules[0].NumberOfChannels);
                 Assert.True(h.Arrived >= 1);
             }
+            using (var h = new Harness("unit tdas {host}:8000\n  serial TD-5002\n  module 5M-01 1.1 index=1 memory=4000000\n"))
+            {
+                h.Factory.TDASHostNames = new[] { h.Host };
+                IDASCommunication das = h.WaitForUnit("TD-5002");
+                Assert.Equal(ModuleType.Slice, das.DASInfo.Modules[0].TypeOfModule);
+                Assert.Equal(4000000ul, das.DASInfo.MaxEventStorageSpaceInBytes);
+                Assert.Equal(2u, das.DASInfo.NumberOfBytesPerSampleClock);
+            }
         }
 
         [Fact]
@@ -47,6 +56,14 @@ unit tdas {host}:8000
 
                 h.World.Execute("up TD-5001");
                 h.WaitForUnit("TD-5001");
+
+                // A host taken out of the list while its unit is down stays out when the unit is back.
+                h.World.Execute("down TD-5001");
+                Assert.True(Harness.WaitFor(() => h.Unit("TD-5001") == null), "no removal");
+                h.Factory.TDASHostNames = new string[0];
+                h.World.Execute("up TD-5001");
+                Thread.Sleep(3000);
+                Assert.Null(h.Unit("TD-5001"));
             }
         }
 
