@@ -136,9 +136,7 @@ namespace RALMEDEX.DASLib.DASFactory
                 info.NumberOfBytesPerSampleClock = modCount;
 
                 ICommunication_DASInfo infoObject = new ICommunication_DASInfo();
-                // Lists only the DAS serial, while FirmwareVersions has modCount + 1 entries, so
-                // the two arrays differ in length.
-                infoObject.SerialNumbers = new[] { serial };
+                infoObject.SerialNumbers = serialNumbersArray;
                 infoObject.FirmwareVersions = firmwareVersionsArray;
 
                 comm.DASInfo = infoObject;

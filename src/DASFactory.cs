@@ -636,7 +636,7 @@ namespace RALMEDEX.DASLib.DASFactory
         {
             // SliceDB units are taken out before sorting and put back afterwards. Each one is
             // placed just before the first sorted unit whose connect string contains its IP, taken
-            // from the text before the first ':'. A unit with no match is dropped from the result.
+            // from the text before the first ':'. A unit with no match goes at the end.
             List<IDASCommunication> retVal = GetDASList();
             List<IDASCommunication> extraUnits = new List<IDASCommunication>();
             for (int i = (retVal.Count - 1); i >= 0; i--)
@@ -651,9 +651,9 @@ namespace RALMEDEX.DASLib.DASFactory
             for (int i = 0; i < extraUnits.Count; i++)
             {
                 string targetIpAddress = (extraUnits[i] as RALMEDEX.DASLib.Communication.ICommunication).ConnectString.Split(':')[0];
-                for (int j = 0; j < retVal.Count; j++)
+                for (int j = 0; j <= retVal.Count; j++)
                 {
-                    if ((retVal[j] as RALMEDEX.DASLib.Communication.ICommunication).ConnectString.Contains(targetIpAddress))
+                    if (j == retVal.Count || (retVal[j] as RALMEDEX.DASLib.Communication.ICommunication).ConnectString.Contains(targetIpAddress))
                     {
                         retVal.Insert(j, extraUnits[i]);
                         break;

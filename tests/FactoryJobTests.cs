@@ -98,19 +98,39 @@ unit commandport {host}:8201
 unit slicebase {host}:9001
   serial SB-7201
   displayorder 2
+  announced no
 unit slice_1_5_base {host}:9002
   serial S15-7202
   displayorder 1
+  announced no
 unit slice2base {host}:9003
   serial S2-7203
   displayorder 2
+  announced no
+unit ribeye {host}:9004
+  serial RB-7204
+  leds 2
+  displayorder 3
+  announced no
 "))
             {
+                // The sorted list at each arrival holds every listed unit, the command port too while it is alone.
+                int shortLists = 0;
+                h.Factory.DeviceArrived += (sender, e) =>
+                {
+                    if (h.Factory.GetSortedDASList().Count != h.Factory.GetDASList().Count)
+                        Interlocked.Increment(ref shortLists);
+                };
                 h.ListenToDistributor();
-                Assert.True(Harness.WaitFor(() => h.Factory.GetDASList().Count == 5), "listed: " + string.Join(", ", h.Serials()));
+                Assert.True(Harness.WaitFor(() => h.Factory.GetDASList().Count == 2), "listed: " + string.Join(", ", h.Serials()));
+                foreach (string serial in new[] { "SB-7201", "S15-7202", "S2-7203", "RB-7204" })
+                    h.World.Execute("announce " + serial);
+                Assert.True(Harness.WaitFor(() => h.Factory.GetDASList().Count == 6), "listed: " + string.Join(", ", h.Serials()));
 
                 var sorted = h.Factory.GetSortedDASList();
-                Assert.Equal(new[] { "SDB-7200", "SDB-7200", "S15-7202", "S2-7203", "SB-7201" }, sorted.Select(das => das.SerialNumber).ToArray());
+                Assert.Equal(new[] { "SDB-7200", "SDB-7200", "S15-7202", "S2-7203", "SB-7201", "RB-7204" }, sorted.Select(das => das.SerialNumber).ToArray());
+                Assert.Equal(0, shortLists);
+                Assert.Equal(new[] { "RB-7204", "RB-7204-0", "RB-7204-1" }, ((ICommunication)sorted[5]).DASInfo.SerialNumbers);
                 Assert.IsType<EthernetSliceDB>(sorted[0]);
                 Assert.IsType<EthernetSlice1_5>(sorted[1]);
                 Assert.Equal(h.Host + ":8201", ((ICommunication)sorted[0]).ConnectString);
