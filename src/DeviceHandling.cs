@@ -634,7 +634,7 @@ namespace RALMEDEX.DASLib.DASFactory
             if (dev.dev == null)
                 return "device.dev==null";
 
-            if ((dev.dev as IConnectedDAS).dasComm == null)
+            if ((dev.dev as IConnectedDAS)?.dasComm == null)
             { 
                 if (string.IsNullOrEmpty(dev.dev.ConnectString))
                     return "device.dev.ConnectString==null";
