@@ -53,6 +53,10 @@ namespace RALMEDEX.DASLib.DASFactory
         /// A lock to ensure that the singleton flag is not being changed by multiple threads
         /// </summary>
         private static object SingletonFlagLock = new object();
+        /// <summary>
+        /// True while this factory holds the singleton flag, which its Dispose then releases
+        /// </summary>
+        private bool _ownsSingletonFlag;
 
         /// <summary>
         /// This method is a private used only during construction.  Tries to gain control of singleton flag
@@ -455,7 +459,10 @@ namespace RALMEDEX.DASLib.DASFactory
         {
             _inUtilityMode = InUtilityMode;
             if (TakeOwnership)
+            {
                 TakeDASFactoryOwnership();
+                _ownsSingletonFlag = true;
+            }
 
             #region Instantiation of support file handlers
             // When bUseUSB is false, the USB handler fields stay null, and every other method
@@ -559,7 +566,10 @@ namespace RALMEDEX.DASLib.DASFactory
         {
             _inUtilityMode = InUtilityMode;
             if (TakeOwnership)
+            {
                 TakeDASFactoryOwnership();
+                _ownsSingletonFlag = true;
+            }
             //create a hidden form here
             _hiddenForm = new HiddenForm(this);
             _hiddenForm.InUtilityMode = InUtilityMode;
@@ -751,8 +761,8 @@ namespace RALMEDEX.DASLib.DASFactory
         /// <remarks>Dispose the usb handler here</remarks>
         public void Dispose()
         {
-            // Keeps the static mutex reachable up to this point. The flag itself is not released
-            // here, so the process keeps the singleton name after Dispose.
+            // Keeps the static mutex reachable up to this point. An owning factory releases the
+            // flag at the end, so a new owning factory can be built after this one.
             GC.KeepAlive(SingletonFlag);
 
             if (WinUSBHandler != null)
@@ -792,6 +802,16 @@ namespace RALMEDEX.DASLib.DASFactory
             {
                 EthernetTDASHandler.Dispose();
                 EthernetTDASHandler = null;
+            }
+            if (_ownsSingletonFlag)
+            {
+                lock (SingletonFlagLock)
+                {
+                    SingletonFlag.ReleaseMutex();
+                    SingletonFlag.Close();
+                    SingletonFlag = null;
+                }
+                _ownsSingletonFlag = false;
             }
         }
 

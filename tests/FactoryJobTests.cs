@@ -44,7 +44,9 @@ namespace RALMEDEX.DASLib.DASFactory.Tests
                     Assert.False(DASFactory.CanDASFactoryStart());
                     Assert.Throws<SingletonFaultException>(() => new DASFactory(false, logs, true, false));
                 }
-                ReleaseInstanceFlag();
+                // Dispose gives the flag back, so a new owner can be built.
+                Assert.True(DASFactory.CanDASFactoryStart());
+                new DASFactory(false, logs, true, false).Dispose();
 
                 Assert.True(DASFactory.CanDASFactoryStart(true));
                 Assert.False(DASFactory.CanDASFactoryStart());
