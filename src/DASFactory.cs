@@ -26,10 +26,9 @@ namespace RALMEDEX.DASLib.DASFactory
             set
             {
                 _language = value;
-                // A null value throws NullReferenceException here after the field is set. An empty
-                // string keeps the current culture. Only the calling thread's UI culture changes,
-                // and the static field is shared by every instance.
-                if (_language.Length > 0)
+                // A null or empty value keeps the current culture. Only the calling thread's UI
+                // culture changes, and the static field is shared by every instance.
+                if (!string.IsNullOrEmpty(_language))
                 {
                     Thread.CurrentThread.CurrentUICulture = new CultureInfo(_language);
                 }
@@ -87,9 +86,9 @@ namespace RALMEDEX.DASLib.DASFactory
                 }
                 if (!createNew)
                 {
-                    // The Mutex object created when createNew is false is dropped here without
-                    // being closed, and the flag stays null, so a later attempt starts from a
-                    // clean state.
+                    // The Mutex object created when createNew is false is closed here, and the
+                    // flag stays null, so a later attempt starts from a clean state.
+                    SingletonFlag.Close();
                     SingletonFlag = null;
                     throw new SingletonFaultException("You can only run one of the RALMEDEX applications at a time, exiting");
                 }
@@ -277,9 +276,8 @@ namespace RALMEDEX.DASLib.DASFactory
                     object addLock = new object();
                     // Each new host's handler is built and its setups updated in parallel. Only
                     // the list Add is serialized by addLock, because List<T> is not thread-safe.
-                    // Duplicate names in value each get their own handler, since existingHosts
-                    // only holds hosts that were already present.
-                    Parallel.ForEach(value, s =>
+                    // A name given twice in value gets one handler.
+                    Parallel.ForEach(value.Distinct(), s =>
                     {
                         if (!existingHosts.Contains(s))
                         {
@@ -545,10 +543,9 @@ namespace RALMEDEX.DASLib.DASFactory
             }
         }
         /// <summary>
-        /// Static, so a second factory built with the event-handler constructor replaces the form
-        /// reference used by _hiddenForm_Load.
+        /// Each factory built with the event-handler constructor has its own form.
         /// </summary>
-        private static HiddenForm _hiddenForm;
+        private HiddenForm _hiddenForm;
 
         /// <summary>
         /// This is the constructor we use in utility mode. It is copied here as we  changed the factory to take 
@@ -645,8 +642,8 @@ namespace RALMEDEX.DASLib.DASFactory
         public List<IDASCommunication> GetSortedDASList()
         {
             // SliceDB units are taken out before sorting and put back afterwards. Each one is
-            // placed just before the first sorted unit whose connect string contains its IP, taken
-            // from the text before the first ':'. A unit with no match goes at the end.
+            // placed just before the first sorted unit whose connect string starts with its IP
+            // (the text before the first ':') and a ':'. A unit with no match goes at the end.
             List<IDASCommunication> retVal = GetDASList();
             List<IDASCommunication> extraUnits = new List<IDASCommunication>();
             for (int i = (retVal.Count - 1); i >= 0; i--)
@@ -663,7 +660,7 @@ namespace RALMEDEX.DASLib.DASFactory
                 string targetIpAddress = (extraUnits[i] as RALMEDEX.DASLib.Communication.ICommunication).ConnectString.Split(':')[0];
                 for (int j = 0; j <= retVal.Count; j++)
                 {
-                    if (j == retVal.Count || (retVal[j] as RALMEDEX.DASLib.Communication.ICommunication).ConnectString.Contains(targetIpAddress))
+                    if (j == retVal.Count || (retVal[j] as RALMEDEX.DASLib.Communication.ICommunication).ConnectString.StartsWith(targetIpAddress + ":"))
                     {
                         retVal.Insert(j, extraUnits[i]);
                         break;
@@ -675,8 +672,8 @@ namespace RALMEDEX.DASLib.DASFactory
 
         /// <summary>
         /// Orders by DasDisplayOrder, with serial number as the tie-breaker. A unit with null
-        /// ConfigData sorts before the other unit, and two nulls compare by whichever is the left
-        /// one. A null SerialNumber on equal display orders throws.
+        /// ConfigData sorts before the other unit, and two nulls compare equal. A null
+        /// SerialNumber on equal display orders throws.
         /// </summary>
         public static int CompareDas(IDASCommunication left, IDASCommunication right)
         {
@@ -686,7 +683,7 @@ namespace RALMEDEX.DASLib.DASFactory
             }
             if (null == left.ConfigData)
             {
-                return -1;
+                return null == right.ConfigData ? 0 : -1;
             }
 
             if (null == right.ConfigData)
@@ -803,6 +800,9 @@ namespace RALMEDEX.DASLib.DASFactory
                 EthernetTDASHandler.Dispose();
                 EthernetTDASHandler = null;
             }
+            // Closing the hidden form ends its message loop and thread.
+            if (_hiddenForm != null)
+                _hiddenForm.BeginInvoke(new Action(_hiddenForm.Close));
             if (_ownsSingletonFlag)
             {
                 lock (SingletonFlagLock)
