@@ -33,6 +33,7 @@ namespace RALMEDEX.DASLib.DASFactory
                 string[] NewDevices = AllConnected.Except(getAllActive.Invoke()).ToArray();
                 foreach (string StrDev in NewDevices)
                 {
+                    bool marked = false;
                     try
                     {
                         if (DeviceHandling.ConnectingDevicesLock == null)
@@ -50,6 +51,7 @@ namespace RALMEDEX.DASLib.DASFactory
                             }
                             APILogger.Log("connecting, ", StrDev);
                             _connectingDevices.Add(StrDev);
+                            marked = true;
                         }
                         ICommunication comm = getICommunication.Invoke();
                         IConnectedDevice dev = getIConnectedDevice.Invoke(comm);
@@ -80,10 +82,11 @@ namespace RALMEDEX.DASLib.DASFactory
                     finally
                     {
                         // This runs on every exit from the per-device try, so a failed or
-                        // timed-out connect leaves no entry that would block later passes.
+                        // timed-out connect leaves no entry that would block later passes. A
+                        // skipped string keeps the entry of the connect still in progress.
                         lock (DeviceHandling.ConnectingDevicesLock)
                         {
-                            if (_connectingDevices.Contains(StrDev))
+                            if (marked && _connectingDevices.Contains(StrDev))
                                 _connectingDevices.Remove(StrDev);
                         }
 
@@ -390,7 +393,7 @@ namespace RALMEDEX.DASLib.DASFactory
             // A single background worker runs every connect and disconnect pass in queue order. As
             // a background thread, it does not keep the process alive.
             SerialUpdateThread = new Thread(SerializeUpdate);
-            SerialUpdateThread.CurrentUICulture = new CultureInfo("es");
+            SerialUpdateThread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
             SerialUpdateThread.IsBackground = true;
             SerialUpdateThread.Start();
         }

@@ -115,6 +115,7 @@ namespace RALMEDEX.DASLib.DASFactory
             {
                 // Registration failure is fatal, so no handler object exists without
                 // notifications.
+                NotificationWindow.Close();
                 throw new Exception("DASFactory.WindowsNotification: Unable to register device");
             }
         }
