@@ -801,13 +801,20 @@ namespace RALMEDEX.DASLib.DASFactory
                 EthernetTDASHandler = null;
             }
             // Closing the hidden form ends its message loop and thread.
-            if (_hiddenForm != null)
+            if (_hiddenForm != null && _hiddenForm.IsHandleCreated)
                 _hiddenForm.BeginInvoke(new Action(_hiddenForm.Close));
             if (_ownsSingletonFlag)
             {
                 lock (SingletonFlagLock)
                 {
-                    SingletonFlag.ReleaseMutex();
+                    try
+                    {
+                        SingletonFlag.ReleaseMutex();
+                    }
+                    catch (ApplicationException)
+                    {
+                        // Taken on another thread; closing the handle still gives the name back.
+                    }
                     SingletonFlag.Close();
                     SingletonFlag = null;
                 }

@@ -183,6 +183,7 @@ namespace RALMEDEX.DASLib.DASFactory
                             break;
                         case 0x02:// programmable
                             module.TypeOfModule = InfoResult.Module.ModuleType.Standard;
+                            module.IsProgrammable = true;
                             break;
                         default:
                             // could be a new module type that we have no idea of!
