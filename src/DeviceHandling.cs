@@ -381,6 +381,17 @@ namespace RALMEDEX.DASLib.DASFactory
         }
  
         public abstract void UpdateDeviceSetups();
+
+        /// <summary>
+        /// A copy of ConnectedDevices taken under ConnectedDevicesLock.
+        /// </summary>
+        protected ConnectedDevice[] ConnectedDevicesSnapshot()
+        {
+            lock (ConnectedDevicesLock)
+            {
+                return ConnectedDevices.ToArray();
+            }
+        }
         protected List<ConnectedDevice> ConnectedDevices = new List<ConnectedDevice>();
         protected object ConnectedDevicesLock = new object();
         private readonly List<string> _connectingDevices = new List<string>();

@@ -842,13 +842,7 @@ namespace RALMEDEX.DASLib.DASFactory
                 return devs;
             }
 
-            // The snapshot is taken under ConnectedDevicesLock.
-            ConnectedDevice[] snapshot;
-            lock (ConnectedDevicesLock)
-            {
-                snapshot = ConnectedDevices.ToArray();
-            }
-            foreach (var d in snapshot)
+            foreach (var d in ConnectedDevicesSnapshot())
             {
                 if (d.dev.Comm.Connected)
                 {
@@ -900,12 +894,7 @@ namespace RALMEDEX.DASLib.DASFactory
                 return devs;
             }
 
-            ConnectedDevice[] snapshot;
-            lock (ConnectedDevicesLock)
-            {
-                snapshot = ConnectedDevices.ToArray();
-            }
-            foreach (var d in snapshot)
+            foreach (var d in ConnectedDevicesSnapshot())
             {
 
                 if (d.dev.Comm.Connected && d.dastype == ConnectedDevice.DASType.SLICE_DB)

@@ -340,13 +340,7 @@ namespace RALMEDEX.DASLib.DASFactory
                     return ret;
                 }
             }
-            // ConnectedDevices is read through a snapshot taken under ConnectedDevicesLock.
-            ConnectedDevice[] snapshot;
-            lock (ConnectedDevicesLock)
-            {
-                snapshot = ConnectedDevices.ToArray();
-            }
-            foreach (ConnectedDevice device in snapshot)
+            foreach (ConnectedDevice device in ConnectedDevicesSnapshot())
             {
                 if (slice)
                 {
