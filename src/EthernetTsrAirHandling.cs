@@ -204,10 +204,10 @@ namespace RALMEDEX.DASLib.DASFactory
                 cmdGetCal.SyncExecute();
                 // Convert.ToInt32 throws on a value that does not fit or is not numeric. The catch
                 // then clears the date.
-                int seconds = Convert.ToInt32(cmdGetCal.Value);
+                int days = Convert.ToInt32(cmdGetCal.Value);
                 // The value counts days from 1970-01-01. For example, a value of 3 gives three
                 // days after that start.
-                comm.DASInfo.CalibrationDate = new DateTime(1970, 1, 1).AddDays(seconds);
+                comm.DASInfo.CalibrationDate = new DateTime(1970, 1, 1).AddDays(days);
             }
             catch (Exception ex)
             {
