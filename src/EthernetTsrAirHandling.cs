@@ -200,7 +200,7 @@ namespace RALMEDEX.DASLib.DASFactory
             try
             {   
                 QuerySystemAttributeSLICE6DB cmdGetCal = new QuerySystemAttributeSLICE6DB(dev);
-                cmdGetCal.Key = (RALMEDEX.DASLib.Command.SLICE.AttributeTypes.SystemAttributesSLICE6DB)59;
+                cmdGetCal.Key = SystemAttributesSLICE6DB.CalDate;
                 cmdGetCal.SyncExecute();
                 // Convert.ToInt32 throws on a value that does not fit or is not numeric. The catch
                 // then clears the date.
