@@ -190,7 +190,7 @@ unit slice6base {host}:9001
         {
             using (var h = new Harness(""))
             {
-                var distributor = new TcpListener(IPAddress.Parse(h.Host), 8200);
+                var distributor = new TcpListener(IPAddress.Parse(h.Host), StandIns.Distributor.Port);
                 distributor.Start();
                 try
                 {
