@@ -57,42 +57,42 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedWinUSBSlice : ConnectedBaseDevice
     {
         public ConnectedWinUSBSlice(WinUSBSlice _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {}
     }
 
     public class ConnectedCDCUSBSlice : ConnectedBaseDevice
     {
         public ConnectedCDCUSBSlice(CDCUSBSlice _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         { }
     }
 
     public class ConnectedWinUSBSlice1_5 : ConnectedBaseDevice
     {
         public ConnectedWinUSBSlice1_5(WinUSBSlice1_5 _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         { }
     }
  
     public class ConnectedWinUSBSlice6 : ConnectedBaseDevice
     {
         public ConnectedWinUSBSlice6(WinUSBSlice6 _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         { }
     }
 
     public class ConnectedWinUSBTSRAIR : ConnectedBaseDevice
     {
 
-        public ConnectedWinUSBTSRAIR(WinUSBTSRAIR device) : base(device as IDASCommunication)
+        public ConnectedWinUSBTSRAIR(WinUSBTSRAIR device) : base(device)
         { }
     }
 
     public class ConnectedEthernetSlice : ConnectedBaseDevice
     {
         public ConnectedEthernetSlice(EthernetSlice _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
             
         }
@@ -101,7 +101,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSlice2 : ConnectedBaseDevice
     {
         public ConnectedEthernetSlice2(EthernetSlice2 _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -110,7 +110,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSlice1_5 : ConnectedBaseDevice
     {
         public ConnectedEthernetSlice1_5(EthernetSlice1_5 _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -119,7 +119,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSlice6 : ConnectedBaseDevice
     {
         public ConnectedEthernetSlice6(EthernetSlice6 _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -127,7 +127,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSliceTC : ConnectedBaseDevice
     {
         public ConnectedEthernetSliceTC(EthernetSliceTC _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -139,7 +139,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSlice6Air : ConnectedBaseDevice
     {
         public ConnectedEthernetSlice6Air(EthernetSlice6Air _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -148,7 +148,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSlice6ABR : ConnectedBaseDevice
     {
         public ConnectedEthernetSlice6ABR(EthernetSlice6ABR _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -157,7 +157,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSlice6DB : ConnectedBaseDevice
     {
         public ConnectedEthernetSlice6DB(EthernetSlice6DB _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -166,7 +166,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetPowerPro : ConnectedBaseDevice
     {
         public ConnectedEthernetPowerPro(EthernetPowerPro _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -175,7 +175,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetTSRAIR : ConnectedBaseDevice
     {
         public ConnectedEthernetTSRAIR(EthernetTSRAIR _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -184,7 +184,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSlice6DB3 : ConnectedBaseDevice
     {
         public ConnectedEthernetSlice6DB3(EthernetSlice6DB3 _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -193,7 +193,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSliceProDB : ConnectedBaseDevice
     {
         public ConnectedEthernetSliceProDB(EthernetSliceProDB _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -202,7 +202,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetSDB : ConnectedBaseDevice
     {
         public ConnectedEthernetSDB(EthernetSliceDB _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -211,7 +211,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetTDAS : ConnectedBaseDevice
     {
         public ConnectedEthernetTDAS(EthernetTDAS _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }
@@ -220,7 +220,7 @@ namespace RALMEDEX.DASLib.DASFactory
     public class ConnectedEthernetRibeye : ConnectedBaseDevice
     {
         public ConnectedEthernetRibeye(EthernetRibeye _device)
-            : base(_device as IDASCommunication)
+            : base(_device)
         {
 
         }

@@ -821,9 +821,7 @@ namespace RALMEDEX.DASLib.DASFactory
                     // as the IP address is grabbed right off the adapter at connect.
                     continue;
                 }
-                string full = KVP.Key;
-                full += ":8201";
-                devs.Add(full);
+                devs.Add(KVP.Key + ":8201");
             }
             return devs;
         }

@@ -216,7 +216,7 @@ namespace RALMEDEX.DASLib.DASFactory
     /// </summary>
     public abstract partial class SliceHandling : IDeviceSetup
     {
-        protected static readonly uint[] SamplerateList = new uint[] { (uint)500, 1000, 2500, 5000, 10000, 20000, 25000, 50000, 100000 };
+        protected static readonly uint[] SamplerateList = new uint[] { 500, 1000, 2500, 5000, 10000, 20000, 25000, 50000, 100000 };
         protected static readonly float AAFilterDivider = 5;
         /// <summary>
         /// Anti-alias frequency is one fifth of the sample rate; for example 25000 maps to 5000.

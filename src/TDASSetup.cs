@@ -150,7 +150,6 @@ namespace RALMEDEX.DASLib.DASFactory
 							// level, so the module value is cleared; XML output cannot hold both.
 							resultInfo.NumberOfBytesPerSampleClock = 2;	// constants from the spec, not explained, but need to match DS
 							moduleList[index2].NumberOfBytesPerSampleClock = null; // clear the number or it puts XML malformed - can't have both
-							moduleList[index2].NumberOfBytesPerSampleClock = null; // clear the number or it puts XML malformed - can't have both
 						}
 						else
 						{
